@@ -169,9 +169,9 @@ namespace TesseractTrainer
                             for (int i = 0; i < lineCharacters.Count; ++i)                    
                             {
                                 string character = lineCharacters[i];
-                                if (x > image.Width - OFFSET * 2)
-                                    break;
                                 var size = g.MeasureString(character, font);                                                
+                                if (x + size.Width > image.Width - OFFSET * 2)
+                                    break;
                                 g.DrawString(character.ToString(), font, Brushes.Black, new PointF(x, y));
                                 int left = Convert.ToInt32(x) + 6;
                                 int bottom = Convert.ToInt32(image.Height - (y + size.Height));
