@@ -184,7 +184,8 @@ namespace TesseractTrainer
                         }
                     }
                 }
-                SaveToUncompressedTiff(image, outputFileName);
+                using (Bitmap noisyImage = AddNoise(image, NOISE_AMOUNT))
+                    SaveToUncompressedTiff(noisyImage, outputFileName);
             }
         }
         

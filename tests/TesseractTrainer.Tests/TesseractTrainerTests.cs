@@ -77,5 +77,31 @@ namespace TesseractTrainer.Tests
                 }
             }
         }
+
+        [Fact]
+        public void EachPageIsNoisedToWhiteAndDarkGrey()
+        {
+            WriteLang("latin", "a b c xyz", "DejaVu Sans", 12, "regular");
+            Run(dir, dir);
+            using (Bitmap page = new Bitmap(Path.Combine(dir, "latin.tif")))
+            {
+                BitmapData data = page.LockBits(new Rectangle(0, 0, page.Width, page.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                byte[] row = new byte[page.Width * 3];
+                int darkPixels = 0;
+                for (int y = 0; y < page.Height; ++y)
+                {
+                    Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                    for (int x = 0; x < row.Length; x += 3)
+                    {
+                        if (row[x] != row[x + 1] || row[x + 1] != row[x + 2] || (row[x] != 255 && row[x] >= 200))
+                            Assert.Fail("pixel " + x / 3 + "," + y + " is not white nor dark grey");
+                        if (row[x] < 200)
+                            ++darkPixels;
+                    }
+                }
+                page.UnlockBits(data);
+                Assert.NotEqual(0, darkPixels);
+            }
+        }
     }
 }
