@@ -172,7 +172,7 @@ namespace TesseractTrainer
                                 var size = g.MeasureString(character, font);                                                
                                 if (x + size.Width > image.Width - OFFSET * 2)
                                     break;
-                                g.DrawString(character.ToString(), font, Brushes.Black, new PointF(x, y));
+                                g.DrawString(character, font, Brushes.Black, new PointF(x, y));
                                 int left = Convert.ToInt32(x) + 6;
                                 int bottom = Convert.ToInt32(image.Height - (y + size.Height));
                                 int right = Convert.ToInt32(x + size.Width) - 13;
