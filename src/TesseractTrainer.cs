@@ -87,10 +87,8 @@ namespace TesseractTrainer
         {
             ImageCodecInfo tiffEncoder = GetEncoderInfo("image/tiff");
             EncoderParameters encoderParams = new EncoderParameters(2);
-            EncoderParameter p1 = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionNone);
-            encoderParams.Param[0] = p1;
-            EncoderParameter p2 = new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, 8L);
-            encoderParams.Param[1] = p2;
+            encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionNone);
+            encoderParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.ColorDepth, 8L);
             image.SetResolution(300, 300);
             image.Save(outputFileName + ".tif", tiffEncoder, encoderParams);
         }
