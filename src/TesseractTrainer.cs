@@ -42,7 +42,7 @@ namespace TesseractTrainer
             return set.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        static string GetFont(string input)
+        static string GetFontName(string input)
         {
             return input.Remove(0, "font-name=".Length);
         }
@@ -203,7 +203,7 @@ namespace TesseractTrainer
                 string[] data = File.ReadAllLines(fileName, Encoding.GetEncoding(1251));
                 string outputFileName = Path.GetFileNameWithoutExtension(fileName);
                 string[] stringSet = GetStringSet(data[0]);
-                string fontName = GetFont(data[1]);
+                string fontName = GetFontName(data[1]);
                 float fontSize = GetFontSize(data[2]);
                 FontStyle fontStyle = GetFontStyle(data[3]);
                 strings = new List<string>();
